@@ -1,0 +1,74 @@
+using System.Text.RegularExpressions;
+
+namespace Updater.Script
+{
+    partial class VersionController : Singleton<VersionController>
+    {
+        public Version[] remoteVersionList;
+        public int LastVersionIndex { get; private set; }
+
+        public string LocalVersion { get; private set; }
+        public int LocalVersionNumber { get; private set; }
+        public Version LastVersion { get { return remoteVersionList[LastVersionIndex]; } }
+
+        public void Init()
+        {
+            UpdateRemoteLastVersion();
+            UpdateLocalVersion();
+        }
+
+        public int GetVersionNumber(string version)
+        {
+            int versionNumber = 0;
+            string[] splitList = version.Split('.');
+            int x = -1;
+            int y = -1;
+            int z = -1;
+
+            try
+            {
+                int.TryParse(splitList[0], out x);
+                int.TryParse(splitList[1], out y);
+                int.TryParse(splitList[2], out z);
+            }
+            catch (System.Exception)
+            {
+                return -1;
+            }
+
+            versionNumber += x * 10000;
+            versionNumber += y * 100;
+            versionNumber += z;
+
+            return versionNumber;
+        }
+
+        public void UpdateLocalVersion()
+        {
+            LocalVersion = Singleton<UpdateHandler>.Instance.LocalVersion;
+            LocalVersionNumber = GetVersionNumber(LocalVersion);
+        }
+
+        public bool CheckVersionFormat(string version)
+        {
+            Regex reg1 = new Regex("^[0-9]+$");
+
+            string[] numberList = version.Split('.');
+            if (numberList.Length < 2)
+            {
+                return false;
+            }
+
+            foreach (string item in numberList)
+            {
+                if (!reg1.IsMatch(item))
+                {
+                    return false;
+                }
+            }
+
+
+            return true;
+        }
+    }
+}
