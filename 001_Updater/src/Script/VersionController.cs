@@ -1,4 +1,6 @@
 using System.Text.RegularExpressions;
+using Common;
+using Newtonsoft.Json;
 
 namespace Updater.Script
 {
@@ -15,6 +17,31 @@ namespace Updater.Script
         {
             UpdateRemoteLastVersion();
             UpdateLocalVersion();
+        }
+
+        public void UpdateRemoteLastVersion()
+        {
+            string json;
+            using (HttpHelper http = new HttpHelper())
+            {
+                json = http.DownloadString(Singleton<UpdateHandler>.Instance.DownUrl);
+            }
+
+            remoteVersionList = JsonConvert.DeserializeObject<Version[]>(json);
+            LastVersionIndex = 0;
+            for (int i = 0; i < remoteVersionList.Length; i++)
+            {
+                Version item = remoteVersionList[i];
+                if (CheckVersionFormat(item.version))
+                {
+                    item.versionNumber = GetVersionNumber(item.version);
+                }
+
+                if (item.versionNumber > remoteVersionList[LastVersionIndex].versionNumber)
+                {
+                    LastVersionIndex = i;
+                }
+            }
         }
 
         public int GetVersionNumber(string version)

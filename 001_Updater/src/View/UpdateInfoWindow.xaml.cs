@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Updater.Script;
+using Common;
 
 namespace Updater.View
 {

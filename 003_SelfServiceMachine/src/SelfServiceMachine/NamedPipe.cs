@@ -196,6 +196,11 @@ namespace SelfServiceMachine
             else if(op.opcode == Operation.OP_SSM_SIMULATE_BODY_ON_OFF)
             {
                 var devAsync = Task.Run(() => {
+                    HardwareMock mock = Program.hardware as HardwareMock;
+                    if (mock != null)
+                    {
+                        return mock.SimulateBodyOn();
+                    }
                     return new CommandStatusInfo(CommandStatus.Failed, "Only for Mock hw");
                 });
 

@@ -53,7 +53,15 @@ namespace SelfServiceMachine
             }
 
             // The hardware is created lazily, only after the pipe connects.
-            hardware = Common.Singleton<YDLHardware>.Instance;
+            // "ssm.exe mock" runs on the simulated hardware.
+            if (args.Length > 0 && args[0] == "mock")
+            {
+                hardware = Common.Singleton<HardwareMock>.Instance;
+            }
+            else
+            {
+                hardware = Common.Singleton<YDLHardware>.Instance;
+            }
             while (EndProcess == false)
             {
                 newPipe.RunLoop();
