@@ -32,9 +32,9 @@ namespace Tests
 
         string Destination => Path.Combine(dir, "not", "yet", "file.bin");
 
-        void Start(string path)
+        void Start(string path, bool inPieces = false)
         {
-            download.Send("download_start", new { downloadUrl = files.Url + path, destination = Destination, size = SIZE });
+            download.Send("download_start", new { downloadUrl = files.Url + path, destination = Destination, size = SIZE }, inPieces: inPieces);
         }
 
         JsonObject Progress() => download.Request("download_progress");
@@ -98,6 +98,27 @@ namespace Tests
             download.Send("download_resume");
             AssertCompletesWhole();
             Assert.Equal(new[] { "bytes=0-", $"bytes={paused}-" }, files.Ranges);
+        }
+
+        [Fact]
+        public void ResumeWhileAReadIsStillWaitingKeepsOneTransfer()
+        {
+            files.ChunkDelay = 200;
+            Start("file.bin");
+            WaitUntil(() => Written() > 0);
+            download.Send("download_pause");
+            download.Send("download_resume");
+            files.ChunkDelay = 0;
+            AssertCompletesWhole();
+        }
+
+        [Fact]
+        public void SplitMessagesAreReadWholeAndAClosedPipeEndsDownload()
+        {
+            Start("file.bin", inPieces: true);
+            WaitUntil(() => Written() == SIZE);
+            download.ClosePipe();
+            Assert.True(download.Exited());
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -43,10 +44,14 @@ namespace Tests
             new Thread(() =>
             {
                 string message;
-                while ((message = PipeFrame.Read(server)) != null)
+                try
                 {
-                    inbox.Add(JsonNode.Parse(message).AsObject());
+                    while ((message = PipeFrame.Read(server)) != null)
+                    {
+                        inbox.Add(JsonNode.Parse(message).AsObject());
+                    }
                 }
+                catch (Exception) { } // ClosePipe ended the read
             }) { IsBackground = true }.Start();
 
             JsonObject connected = Receive();
@@ -64,7 +69,10 @@ namespace Tests
 
         public bool NothingReceived(int milliseconds) => !inbox.TryTake(out _, milliseconds);
 
-        public string Send(string opcode, object data = null, int? pid = null)
+        /// <summary>
+        /// With inPieces the frame goes out in two writes, 300 ms apart, split inside the JSON.
+        /// </summary>
+        public string Send(string opcode, object data = null, int? pid = null, bool inPieces = false)
         {
             var op = new JsonObject
             {
@@ -73,7 +81,20 @@ namespace Tests
                 ["data"] = JsonSerializer.SerializeToNode(data ?? new { }),
                 ["pid"] = pid ?? Pid,
             };
-            PipeFrame.Write(server, op.ToJsonString());
+            if (inPieces)
+            {
+                byte[] body = Encoding.UTF8.GetBytes(op.ToJsonString());
+                server.Write(new byte[] { (byte)(body.Length >> 8), (byte)(body.Length & 255) });
+                server.Write(body, 0, 10);
+                server.Flush();
+                Thread.Sleep(300);
+                server.Write(body, 10, body.Length - 10);
+                server.Flush();
+            }
+            else
+            {
+                PipeFrame.Write(server, op.ToJsonString());
+            }
             return (string)op["opid"];
         }
 
@@ -90,6 +111,11 @@ namespace Tests
         }
 
         public bool Exited() => process.WaitForExit(WAIT);
+
+        /// <summary>
+        /// Closes the main application's end of the pipe, as when the main application quits.
+        /// </summary>
+        public void ClosePipe() => server.Dispose();
 
         public void Dispose()
         {

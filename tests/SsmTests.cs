@@ -58,5 +58,22 @@ namespace Tests
             Assert.Equal(1, Status(ssm.Request("ssm_simulate_body_on_off")));
             Assert.Equal(0, Result(ssm.Request("ssm_body_on_status")));
         }
+
+        [Fact]
+        public void BadInitIsSkippedSplitMessagesAreReadWholeAndAClosedPipeEndsSsm()
+        {
+            using var ssm = new HelperProcess("ssm.dll", AppContext.BaseDirectory, "mock");
+            ssm.Send("ssm_init", new { });
+            ssm.Send("ssm_init", new { device_name = 7 });
+            Assert.True(ssm.NothingReceived(500));
+
+            string sent = ssm.Send("ssm_init", new { device_name = "kiosk" }, inPieces: true);
+            JsonObject reply = ssm.Receive();
+            Assert.Equal(sent, (string)reply["opid"]);
+            Assert.Equal(1, Status(reply["data"].AsObject()));
+
+            ssm.ClosePipe();
+            Assert.True(ssm.Exited());
+        }
     }
 }

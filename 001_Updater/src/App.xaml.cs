@@ -25,7 +25,10 @@ namespace Updater
             // 执行热更新操作
             if (operation == UpdateConst.CMD_UNZIP)
             {
-                Singleton<UpdateHandler>.Instance.DoHotUpdate(e.Args[1], e.Args[2]);
+                if (e.Args.Length > 2)
+                {
+                    Singleton<UpdateHandler>.Instance.DoHotUpdate(e.Args[1], e.Args[2]);
+                }
                 Singleton<UpdateHandler>.Instance.ShutDown();
                 return;
             }

@@ -79,10 +79,12 @@ namespace Updater.Script
             ExeProcess(exeFile, args);
         }
 
-        public void StartInstallPatch()
+        public bool StartInstallPatch()
         {
             string args = string.Format("/VERYSILENT /DIR=\"{0}\"", Singleton<UpdateHandler>.Instance.InstallPath);
-            ExeProcess(PatchName, args)?.WaitForExit();
+            Process process = ExeProcess(PatchName, args);
+            process?.WaitForExit();
+            return process != null;
         }
 
         public void UninstallOldLauncher()
@@ -95,7 +97,7 @@ namespace Updater.Script
         {
             ProcessStartInfo info = new ProcessStartInfo(exeFile);
             info.WorkingDirectory = Path.GetDirectoryName(exeFile);
-            info.UseShellExecute = false;
+            info.UseShellExecute = true;
             info.Verb = "runas";
             info.Arguments = arguments;
             Process process = null;
@@ -103,8 +105,9 @@ namespace Updater.Script
             {
                  process = Process.Start(info);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Error("[ExeProcess] " + exeFile + " Exception:" + e.Message);
             }
             return process;
         }

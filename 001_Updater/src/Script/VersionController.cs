@@ -56,7 +56,7 @@ namespace Updater.Script
             {
                 int.TryParse(splitList[0], out x);
                 int.TryParse(splitList[1], out y);
-                int.TryParse(splitList[2], out z);
+                int.TryParse(splitList.Length > 2 ? splitList[2] : "0", out z);
             }
             catch (System.Exception)
             {

@@ -113,7 +113,11 @@ namespace Updater.View
                 ProgressText.Text = "";
                 StatusText.Text = "安装新启动器...";
             });
-            UpdateHandler.Instance.StartInstallPatch();
+            if (!UpdateHandler.Instance.StartInstallPatch())
+            {
+                MessageBox.Show("安装失败，请重新尝试。问题描述：安装包无法启动", "错误",
+                                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             App.Current.Dispatcher.Invoke(() => {
                 UpdateHandler.Instance.ShutDown();
             });

@@ -21,6 +21,7 @@ namespace Common
         private string m_destination;
         private int m_chunkSize;
         private long m_contentLength;
+        private readonly object m_loopLock = new object();
         
         public Action<FileDownloader> ProgressUpdated;
 
@@ -62,7 +63,7 @@ namespace Common
             ByteWritten = 0;
         }
 
-        public int GetContentLength()
+        public long GetContentLength()
         {
             var ret = -1L;
 
@@ -87,7 +88,7 @@ namespace Common
                 request = null;
             }
 
-            return Convert.ToInt32(ret);
+            return ret;
         }
 
         private void LaunchDownload()
@@ -230,21 +231,28 @@ namespace Common
             m_paused = false;
             InterruptReason = null;
 
+            // 上一个下载循环可能还阻塞在读取中，等它结束后再开始，避免两个循环同时写同一个文件
             Action loopStart = () =>
             {
-                LaunchDownload();
+                lock (m_loopLock)
+                {
+                    LaunchDownload();
 
-                if (m_paused) {
-                    return;
+                    if (m_paused) {
+                        return;
+                    }
+
+                    CompletedAndClearAll();
                 }
-
-                CompletedAndClearAll();
             };
 
             Task.Factory
             .StartNew(loopStart, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default)
             .ContinueWith((t) => {
-                t.Exception.GetBaseException();
+                if (!m_paused) {
+                    InterruptReason = t.Exception.GetBaseException().Message;
+                    CompletedAndClearAll();
+                }
             },TaskContinuationOptions.OnlyOnFaulted);
 
             // StackOverflow: Why use become preferring TaskContinuationOptions.ExecuteSynchronously over async/await in .NET 4.0?

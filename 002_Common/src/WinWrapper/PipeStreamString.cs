@@ -42,9 +42,14 @@ namespace WinWrapper
 
             len = m_namedStream.ReadByte() * 256;
             len += m_namedStream.ReadByte();
+            if (len < 0) // 主进程已关闭管道
+            {
+                WinMain.EndProcess = true;
+                return null;
+            }
 
             var inBuffer = new byte[len];
-            m_namedStream.Read(inBuffer, 0, len);
+            m_namedStream.ReadExactly(inBuffer, 0, len);
 
             return Encoding.UTF8.GetString(inBuffer);
         }

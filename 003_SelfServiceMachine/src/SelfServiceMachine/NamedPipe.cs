@@ -34,7 +34,15 @@ namespace SelfServiceMachine
         {
             // Open Named Pipe connection
             var client = new NamedPipeClientStream(".", _NAMEDPIPE, PipeDirection.InOut, PipeOptions.Asynchronous, TokenImpersonationLevel.None);
-            client.Connect(3000);
+            try
+            {
+                client.Connect(3000);
+            }
+            catch (Exception)
+            {
+                client.Dispose();
+                throw;
+            }
 
             m_stream = new PipeStreamString(client);
             m_stream.SendCommand("connected", null);
@@ -84,8 +92,8 @@ namespace SelfServiceMachine
 
             if (op.opcode == Operation.OP_SSM_INIT)
             {
-                // A missing device name key throws inside the task. The await then rethrows it,
-                // and no reply is sent.
+                // A missing device name key, or one that is not a string, throws inside the task.
+                // The await then rethrows it, it is logged, and no reply is sent.
                 Dictionary<string, object> initDict = op.data;
 
              
@@ -96,7 +104,16 @@ namespace SelfServiceMachine
                     return Program.hardware.InitDevice(deviceName);
                 });
 
-                CommandStatusInfo statusInfo = await devAsync;
+                CommandStatusInfo statusInfo;
+                try
+                {
+                    statusInfo = await devAsync;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("Init Failed: " + ex.Message);
+                    return;
+                }
 
                 response[Operation.COMMAND_STATUS] = statusInfo.Status;
                 response[Operation.COMMAND_ERRSTR] = statusInfo.ErrStr;

@@ -44,15 +44,19 @@ namespace SelfServiceMachine
         private string ReadString()
         {
             // Two bytes give the length high byte first, e.g. 0x01 0x2C means 300. At end of
-            // stream ReadByte returns -1, which gives a negative length and makes the array
-            // allocation throw.
+            // stream ReadByte returns -1, which gives a negative length: the main application has
+            // closed the pipe, so the program ends.
             int length = this.m_namedStream.ReadByte() * 256;
             length += this.m_namedStream.ReadByte();
+            if (length < 0)
+            {
+                Program.EndProcess = true;
+                return null;
+            }
 
             byte[] integerBytes = new byte[length];
-            // A single Read call may return fewer bytes than requested, so a long message can
-            // arrive short.
-            this.m_namedStream.Read(integerBytes, 0, length);
+            // A message may arrive in several pieces, so the read goes on until all of it is in.
+            this.m_namedStream.ReadExactly(integerBytes, 0, length);
             return Encoding.UTF8.GetString(integerBytes);
         }
 

@@ -115,15 +115,17 @@ namespace SelfServiceMachine
                     return new CommandStatusInfo(CommandStatus.Failed, err);
                 }
 
-                // The return codes of these reads are not checked. If a read fails, status keeps
-                // the previous value, so Drawer or BodyOn may be cast from the lift value.
-                int status = 0;
+                // The return codes of these reads are not checked. status is set to Unknown (-1)
+                // before each read, so a read that fails leaves that state Unknown.
+                int status = (int)HMDStatus.Unknown;
                 YDLApi.GetLiftState(ref status);
                 Hmd = (HMDStatus)status;
 
+                status = (int)DrawerStatus.Unknown;
                 YDLApi.GetCabinetStatus(ref status);
                 Drawer = (DrawerStatus)status;
 
+                status = (int)BodyOnStatus.Unknown;
                 YDLApi.GetSenseStatus(ref status);
                 BodyOn = (BodyOnStatus)status;
                 
