@@ -37,8 +37,7 @@ namespace WinWrapper
             namedStream.Connect();
 
             m_stream = new PipeStreamString(namedStream);
-            Dictionary<string,object> data = null;
-            m_stream.SendCommand("connected", data);
+            m_stream.SendCommand(Operation.OP_CONNECTED, null);
         }
 
         /////////////////////////////////////////////////////////////////////

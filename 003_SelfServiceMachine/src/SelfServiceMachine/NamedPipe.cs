@@ -45,7 +45,7 @@ namespace SelfServiceMachine
             }
 
             m_stream = new PipeStreamString(client);
-            m_stream.SendCommand("connected", null);
+            m_stream.SendCommand(Operation.OP_CONNECTED, null);
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace SelfServiceMachine
                 response[Operation.COMMAND_ERRSTR] = statusInfo.ErrStr;
                 m_stream.SendCommand(op, response);
             }
-            else if (op.opcode == "disconnected")
+            else if (op.opcode == Operation.OP_DISCONNECTED)
             {
                 Program.EndProcess = true;
             }
