@@ -25,7 +25,6 @@ namespace Updater.Script
         protected override WebRequest GetWebRequest(Uri address)
         {
             WebRequest objWebRequest = base.GetWebRequest(address);
-            HttpWebRequest objHttpWebRequest = objWebRequest as HttpWebRequest;
             objWebRequest.Timeout = TIME_OUT;
 
             return objWebRequest;

@@ -22,8 +22,7 @@ namespace Updater.Script
         public FileDownloader InitDownload(string url, long size, string file)
         {
             FileDownloader down = new FileDownloader();
-            down = new FileDownloader();
-            down.Init(url, file, size, 1048576);
+            down.Init(url, file, size);
 
             Downloader = down;
             return down;
@@ -81,7 +80,7 @@ namespace Updater.Script
 
         public bool StartInstallPatch()
         {
-            string args = string.Format("/VERYSILENT /DIR=\"{0}\"", Singleton<UpdateHandler>.Instance.InstallPath);
+            string args = string.Format("/VERYSILENT /DIR=\"{0}\"", InstallPath);
             Process process = ExeProcess(PatchName, args);
             process?.WaitForExit();
             return process != null;
@@ -89,7 +88,7 @@ namespace Updater.Script
 
         public void UninstallOldLauncher()
         {
-            string args = string.Format("/VERYSILENT");
+            string args = "/VERYSILENT";
             ExeProcess(UninstallExe, args)?.WaitForExit();
         }
 

@@ -50,7 +50,7 @@ namespace Updater.View
             down.Completed = OnDownComplete;
             down.ProgressUpdated = (FileDownloader downloader) => {
                 App.Current.Dispatcher.Invoke(() => {
-                    double percent = (double)downloader.ByteWritten / (double)downloader.ContentLength;
+                    double percent = (double)downloader.ByteWritten / downloader.ContentLength;
                     ProgressBar.Value = percent * 100;
                     ProgressPercentText.Text = ((long)(percent * 100)).ToString() + "%";
                 });

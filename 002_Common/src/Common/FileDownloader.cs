@@ -85,7 +85,6 @@ namespace Common
                 return -1;
             } finally {
                 request.Abort();
-                request = null;
             }
 
             return ret;

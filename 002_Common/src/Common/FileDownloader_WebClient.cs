@@ -10,9 +10,6 @@ namespace Common
             AsyncCompletedEventHandler downloadCompleted,
             DownloadProgressChangedEventHandler dowloadPCEHandler)
         {
-
-            var webclient = new WebClient();
-
             DownloadFileAsync(url, targetFile, downloadCompleted, dowloadPCEHandler);
         }
 

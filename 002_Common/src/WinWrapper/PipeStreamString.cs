@@ -38,9 +38,7 @@ namespace WinWrapper
 
         private string ReadString()
         {
-            int len = 0;
-
-            len = m_namedStream.ReadByte() * 256;
+            int len = m_namedStream.ReadByte() * 256;
             len += m_namedStream.ReadByte();
             if (len < 0) // 主进程已关闭管道
             {

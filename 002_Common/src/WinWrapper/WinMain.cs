@@ -15,7 +15,7 @@ namespace WinWrapper
             bool exit = false;
             var downUrl = "https://downloads.example/package.zip";
             var downPath = "./test.zip";
-            var size = (uint)3709433293;
+            var size = 3709433293;
             var downloader = new FileDownloader();
             downloader.Init(downUrl, downPath, size);
             downloader.Completed = () =>

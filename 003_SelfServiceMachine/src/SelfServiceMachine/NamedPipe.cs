@@ -83,7 +83,7 @@ namespace SelfServiceMachine
             // Messages addressed to a different process id are dropped without a reply.
             if (op.pid != Program.Pid)
             {
-                Logger.Error($"GET WRONG MESSAGE:");
+                Logger.Error("GET WRONG MESSAGE:");
                 Logger.Error($"Received PID {op.pid} != " + Program.Pid);
                 return;
             }

@@ -68,7 +68,7 @@ namespace SelfServiceMachine
             // The prefix can only encode up to 65535, so any bytes beyond that are not sent.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
 
             this.m_namedStream.WriteByte((byte)(len / 256));

@@ -27,7 +27,7 @@ namespace SelfServiceMachine
             Logger.Debug($"Console.IsErrorRedirected: {Console.IsErrorRedirected}");
 
             // 版本
-            Logger.Debug($"[ssm.exe] v0.0.1-2020-0629-1846");
+            Logger.Debug("[ssm.exe] v0.0.1-2020-0629-1846");
 
             Logger.Debug("测试中文Log");
 
