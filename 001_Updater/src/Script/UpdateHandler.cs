@@ -16,8 +16,8 @@ namespace Updater.Script
         public string PatchName { get; set; }
         public FileDownloader Downloader { get; private set; }
 
-        private RegistryHelper mPlatRegsitry;
-        private RegistryHelper mUninstallRegsitry;
+        private RegistryHelper mPlatRegistry;
+        private RegistryHelper mUninstallRegistry;
 
         public FileDownloader InitDownload(string url, long size, string file)
         {
@@ -30,12 +30,12 @@ namespace Updater.Script
 
         public void Init()
         {
-            mPlatRegsitry = new RegistryHelper(Registry.CurrentUser, UpdateConst.REG_PLAT_REGISTRY_ROOT);
-            mUninstallRegsitry = new RegistryHelper(Registry.LocalMachine, UpdateConst.REG_UNINSTALL_REGISTRY_ROOT);
-            InstallPath = mPlatRegsitry.GetValue(UpdateConst.REG_INSTALL_PATH);
-            UninstallExe = mUninstallRegsitry.GetValue(UpdateConst.REG_UNINSTALL_EXE);
+            mPlatRegistry = new RegistryHelper(Registry.CurrentUser, UpdateConst.REG_PLAT_REGISTRY_ROOT);
+            mUninstallRegistry = new RegistryHelper(Registry.LocalMachine, UpdateConst.REG_UNINSTALL_REGISTRY_ROOT);
+            InstallPath = mPlatRegistry.GetValue(UpdateConst.REG_INSTALL_PATH);
+            UninstallExe = mUninstallRegistry.GetValue(UpdateConst.REG_UNINSTALL_EXE);
             UninstallExe = UninstallExe.Replace("\"", "");
-            LocalVersion = mPlatRegsitry.GetValue(UpdateConst.REG_VERSION);
+            LocalVersion = mPlatRegistry.GetValue(UpdateConst.REG_VERSION);
 
             Logger.Debug("init" + InstallPath);
         }
@@ -113,14 +113,14 @@ namespace Updater.Script
 
         public void DoHotUpdate(string zipPath, string version)
         {
-            mPlatRegsitry = new RegistryHelper(Registry.CurrentUser, UpdateConst.REG_PLAT_REGISTRY_ROOT);
-            string installPath = mPlatRegsitry.GetValue(UpdateConst.REG_INSTALL_PATH);
+            mPlatRegistry = new RegistryHelper(Registry.CurrentUser, UpdateConst.REG_PLAT_REGISTRY_ROOT);
+            string installPath = mPlatRegistry.GetValue(UpdateConst.REG_INSTALL_PATH);
             if (0 != Unzip.Decompress(zipPath, installPath))
             {
                 return;
             }
 
-            mPlatRegsitry.SetValue(UpdateConst.REG_VERSION, version);
+            mPlatRegistry.SetValue(UpdateConst.REG_VERSION, version);
         }
     }
 }

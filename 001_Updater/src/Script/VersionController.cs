@@ -78,7 +78,7 @@ namespace Updater.Script
 
         public bool CheckVersionFormat(string version)
         {
-            Regex reg1 = new Regex("^[0-9]+$");
+            Regex numberReg = new Regex("^[0-9]+$");
 
             string[] numberList = version.Split('.');
             if (numberList.Length < 2)
@@ -88,7 +88,7 @@ namespace Updater.Script
 
             foreach (string item in numberList)
             {
-                if (!reg1.IsMatch(item))
+                if (!numberReg.IsMatch(item))
                 {
                     return false;
                 }

@@ -8,9 +8,9 @@ namespace Common
     {
         public static void StartAsync(string url, string targetFile,
             AsyncCompletedEventHandler downloadCompleted,
-            DownloadProgressChangedEventHandler dowloadPCEHandler)
+            DownloadProgressChangedEventHandler downloadPCEHandler)
         {
-            DownloadFileAsync(url, targetFile, downloadCompleted, dowloadPCEHandler);
+            DownloadFileAsync(url, targetFile, downloadCompleted, downloadPCEHandler);
         }
 
         private static void DownloadFileAsync(string uri, string savePath,

@@ -61,9 +61,9 @@ namespace WinWrapper
         {
             Logger.Debug("ExeCommand json: " + json);
 
-            Operation opJson = null;
+            Operation op = null;
             try {
-                opJson = JsonConvert.DeserializeObject<Operation>(json);
+                op = JsonConvert.DeserializeObject<Operation>(json);
             }
             catch (Exception e)
             {
@@ -71,39 +71,39 @@ namespace WinWrapper
                 return;
             }
 
-            if ( opJson.pid != WinMain.Pid) {
+            if ( op.pid != WinMain.Pid) {
                 Logger.Error("GET WRONG MESSAGE:");
-                Logger.Error("Received PID "+opJson.pid+" != "+ WinMain.Pid);
+                Logger.Error("Received PID "+op.pid+" != "+ WinMain.Pid);
                 return;
             }
 
-            if (opJson.opcode == Operation.OP_DOWNLOAD_START)
+            if (op.opcode == Operation.OP_DOWNLOAD_START)
             {
-                var downDict = opJson.data;
+                var downDict = op.data;
                 CreateDownload(downDict);
                 m_downloader.Start();
                 
             }
-            else if (opJson.opcode == Operation.OP_DOWNLOAD_PAUSE)
+            else if (op.opcode == Operation.OP_DOWNLOAD_PAUSE)
             {
                 m_downloader.Pause();
             }
-            else if (opJson.opcode == Operation.OP_DOWNLOAD_RESUME)
+            else if (op.opcode == Operation.OP_DOWNLOAD_RESUME)
             {
                 m_downloader.Resume();
             }
-            else if (opJson.opcode == Operation.OP_DOWNLOAD_PROGRESS)
+            else if (op.opcode == Operation.OP_DOWNLOAD_PROGRESS)
             {
                 Dictionary<string, object> data = new Dictionary<string, object>();
                 data[ProgressDown.byteWritten] = m_downloader.ByteWritten;
                 data[ProgressDown.interruptReason] = m_downloader.InterruptReason;
-                m_stream.SendCommand(opJson, data);
+                m_stream.SendCommand(op, data);
             }
-            else if (opJson.opcode == Operation.OP_DOWNLOAD_COMPLETE)
+            else if (op.opcode == Operation.OP_DOWNLOAD_COMPLETE)
             {
                 Dictionary<string, object> data = new Dictionary<string, object>();
                 data[CompleteDown.result] = m_downloader.Done ? 1 : 0;
-                m_stream.SendCommand(opJson, data);
+                m_stream.SendCommand(op, data);
 
                 WinMain.EndProcess = true;
             }

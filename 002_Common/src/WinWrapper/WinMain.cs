@@ -43,7 +43,7 @@ namespace WinWrapper
             do { } while (!exit);
         }
 
-        void TestSeriliaze() {
+        void TestSerialize() {
             Operation op = new Operation();
             op.pid = Pid;
             op.opcode = "$opcode";

@@ -54,10 +54,10 @@ namespace SelfServiceMachine
                 return null;
             }
 
-            byte[] integerBytes = new byte[length];
+            byte[] messageBytes = new byte[length];
             // A message may arrive in several pieces, so the read goes on until all of it is in.
-            this.m_namedStream.ReadExactly(integerBytes, 0, length);
-            return Encoding.UTF8.GetString(integerBytes);
+            this.m_namedStream.ReadExactly(messageBytes, 0, length);
+            return Encoding.UTF8.GetString(messageBytes);
         }
 
         // 将字符串带长度前缀写入 m_namedStream

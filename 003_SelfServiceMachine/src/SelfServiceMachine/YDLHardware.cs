@@ -217,7 +217,7 @@ namespace SelfServiceMachine
         /// Mirror of DoHmdUp_l for the down direction. It blocks, polling every 200 ms, until the
         /// device reports Down, with no timeout.
         /// </summary>
-        private void DoHmdDown()
+        private void DoHmdDown_l()
         {
             YDLApi.LiftDown();
             Hmd = HMDStatus.Moving;
@@ -274,7 +274,7 @@ namespace SelfServiceMachine
                 }
                 else
                 {
-                    DoHmdDown();
+                    DoHmdDown_l();
                 }
 
                 return new CommandStatusInfo(CommandStatus.OK, "");
