@@ -3,10 +3,6 @@
 // only the calls that YDLHardware makes, each returning 1 for success and 0 for failure.
 using System;
 
-namespace YDL.NE.DLL.CTRL
-{
-}
-
 namespace YDL.NE.DLL
 {
     public static class YDLApi

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using YDL.NE.DLL.CTRL;
 
 namespace SelfServiceMachine
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Text;
-using YDL.NE.DLL.CTRL;
 
 namespace SelfServiceMachine
 {

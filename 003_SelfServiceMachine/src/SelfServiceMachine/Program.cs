@@ -1,4 +1,3 @@
-using YDL.NE.DLL.CTRL;
 using Common;
 using System;
 using System.Text;
